@@ -1,0 +1,14 @@
+namespace fenlevex
+{
+  
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            ApplicationConfiguration.Initialize();
+            FirmContext.Initialize();
+            Application.Run(new MainForm());
+        }
+    }
+}
