@@ -39,7 +39,7 @@ namespace fenlevex
                     continue;
 
                 string localFile = Path.GetFileName(url);
-                string localPath = Path.Combine(Root, localFile);
+                string localPath = Root + localFile;
 
                 if (!File.Exists(localPath))
                 {
