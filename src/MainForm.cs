@@ -20,7 +20,7 @@ namespace fenlevex
         private readonly ComboBox _type = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Items = { Sales, Purchases } };
         private readonly DataGridView _grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells, MultiSelect = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect };
         private readonly TextBox _output = new TextBox { Dock = DockStyle.Bottom, Height = 160, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both };
-        private readonly Label _fa3Status = new Label { AutoSize = true, Text = "Pliki FA(3): sprawdzanie..." };
+        private readonly Label _fa3Status = new Label { AutoSize = true, Text = "Pliki FA(3): sprawdzanie..." }, _certificates = new Label { AutoSize = true };
 
         public MainForm()
         {
@@ -52,10 +52,11 @@ namespace fenlevex
                 Button("Podgląd faktury", PreviewInvoice),
                 Button("Podgląd UPO", async () => PreviewUpo()),
                 Button("Wczytaj certyfikat", async () => LoadCertificate()),
-                _fa3Status });
+                _fa3Status, _certificates });
 
             Controls.AddRange(new Control[] { _grid, _output, jobsPanel, settingsPanel });
 
+            ShowCertificates();
             _type.SelectedIndexChanged += (s, e) => Run("Rejestr faktur", async () => ShowRegister());
             _type.SelectedIndex = 0;
             Load += (s, e) => Run("Pliki FA(3)", () => UpdateFa3(false));
@@ -192,11 +193,17 @@ namespace fenlevex
             {
                 var info = LoadCertificate(_settings, path);
                 FirmContext.Repository.Save(_settings);
+                ShowCertificates();
                 _output.Text = string.Join(Environment.NewLine, "Podmiot: " + info.Subject, "Wystawca: " + info.Issuer,
                     $"Ważny od {info.ValidFrom} do {info.ValidTo}", "Odcisk: " + info.Thumbprint, "Numer seryjny: " + info.SerialNumber,
                     "Klucz prywatny: " + (info.HasPrivateKey ? "tak" : "nie"), "Algorytm podpisu: " + info.SignatureAlgorithm,
                     "Algorytm klucza: " + info.KeyAlgorithm, "Łańcuch:", info.ChainInfo);
             }
+        }
+
+        private void ShowCertificates()
+        {
+            _certificates.Text = $"Certyfikat PFX: T {(_settings.CertT_Pfx == null ? "brak" : "jest")}, D {(_settings.CertD_Pfx == null ? "brak" : "jest")}, P {(_settings.CertP_Pfx == null ? "brak" : "jest")}";
         }
 
         /// <summary>
