@@ -40,18 +40,18 @@ namespace fenlevex
             foreach (var (label, box) in new (string, Control)[] { ("Środowisko", _environment), ("NIP", _nip), ("Nazwa firmy", _companyName),
                 ("Hasło PFX (T)", _passwordT), ("Hasło PFX (D)", _passwordD), ("Hasło PFX (P)", _passwordP), ("Token MF", _token) })
                 settingsPanel.Controls.AddRange(new Control[] { new Label { Text = label, AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, box });
-            settingsPanel.Controls.Add(Button("Zapisz ustawienia", async () => SaveSettings()));
+            settingsPanel.Controls.Add(JobButton("Zapisz ustawienia", async () => SaveSettings()));
 
             var jobsPanel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             jobsPanel.Controls.AddRange(new Control[] {
-                Button("Pobierz pliki FA(3)", () => UpdateFa3(true)),
-                Button("Waliduj XML", async () => ValidateXml()),
-                Button("Importuj faktury", async () => Import()),
+                JobButton("Pobierz pliki FA(3)", () => UpdateFa3(true)),
+                JobButton("Waliduj XML", async () => ValidateXml()),
+                JobButton("Importuj faktury", async () => Import()),
                 _type,
-                Button("Oznacz jako przetworzoną", async () => { _repo.MarkProcessed(Selected.Id); ShowRegister(); }),
-                Button("Podgląd faktury", PreviewInvoice),
-                Button("Podgląd UPO", async () => PreviewUpo()),
-                Button("Wczytaj certyfikat", async () => LoadCertificate()),
+                JobButton("Oznacz jako przetworzoną", async () => { _repo.MarkProcessed(Selected.Id); ShowRegister(); }),
+                JobButton("Podgląd faktury", PreviewInvoice),
+                JobButton("Podgląd UPO", async () => PreviewUpo()),
+                JobButton("Wczytaj certyfikat", async () => LoadCertificate()),
                 _fa3Status, _certificates });
 
             Controls.AddRange(new Control[] { _grid, _output, jobsPanel, settingsPanel });
@@ -64,7 +64,7 @@ namespace fenlevex
 
         private InvoiceRecord Selected => _grid.CurrentRow?.DataBoundItem as InvoiceRecord ?? throw new InvalidOperationException("Wybierz fakturę w rejestrze.");
 
-        private Button Button(string text, Func<Task> job)
+        private Button JobButton(string text, Func<Task> job)
         {
             var button = new Button { Text = text, AutoSize = true };
             button.Click += (s, e) => Run(text, job);
