@@ -39,6 +39,7 @@ namespace fenlevex
                     // Jeśli nie udało się pobrać, spróbuj z plików
                     if (File.Exists(_schemaPath)) schemaBytes = File.ReadAllBytes(_schemaPath);
                     if (File.Exists(_stylPath)) stylBytes = File.ReadAllBytes(_stylPath);
+                    if (schemaBytes == null || stylBytes == null) throw;
                 }
             }
             else

@@ -12,9 +12,9 @@ namespace fenlevex
         /// </summary>
         public static string TransformXmlWithXsl(string xmlString, string xslPath, string ksefNumber)
         {
-            // Enables document() and embedded script; the custom resolver is used both when
+            // document() and embedded script stay off; the custom resolver is used both when
             // loading the stylesheet and during the transform.
-            XsltSettings settings = new XsltSettings(true, true);
+            XsltSettings settings = XsltSettings.Default;
             XmlUrlResolver resolver = new KsefXmlResolver();
 
             XmlDocument xslDoc = new XmlDocument();

@@ -23,17 +23,15 @@ namespace fenlevex
     public static class CertificateInfoReader
     {
         /// <summary>
-        /// MachineKeySet and PersistKeySet keep the private key in the machine key store after this
-        /// call returns. A wrong password or unreadable file throws to the caller.
+        /// The private key is not persisted and is released when this call returns. A wrong
+        /// password or unreadable file throws to the caller.
         /// </summary>
         public static CertificateInfo LoadFromPfx(string path, string password)
         {
-            var cert = new X509Certificate2(
+            using var cert = new X509Certificate2(
                 path,
                 password,
-                X509KeyStorageFlags.MachineKeySet |
-                X509KeyStorageFlags.Exportable |
-                X509KeyStorageFlags.PersistKeySet);
+                X509KeyStorageFlags.Exportable);
 
             var info = new CertificateInfo
             {

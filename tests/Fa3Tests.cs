@@ -74,6 +74,9 @@ public class Fa3Tests : IClassFixture<CrdServer>
         File.WriteAllText(SchemaPath, "<lokalny/>");
         Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:9");
         Assert.Equal("<lokalny/>", System.Text.Encoding.UTF8.GetString((await _fa3.EnsureFa3FilesAsync(forceUpdate: true)).schema));
+        File.Delete(SchemaPath);
+        await Assert.ThrowsAnyAsync<Exception>(() => _fa3.EnsureFa3FilesAsync(forceUpdate: true));
+        Assert.Equal("<lokalny/>", System.Text.Encoding.UTF8.GetString(_fa3.GetFa3FilesFromDb().schema!));
     }
 
     [Fact]
@@ -97,6 +100,10 @@ public class Fa3Tests : IClassFixture<CrdServer>
         Assert.Contains("KSEF-123", html);
         Assert.Contains("Klient S.A., NIP 7740001454", html);
         Assert.Contains("Wizualizacja wspólnymi szablonami KSeF.", html);
+        string scripted = Path.Combine(Path.GetTempPath(), "skrypt.xsl");
+        File.WriteAllText(scripted, @"<xsl:stylesheet version=""1.0"" xmlns:xsl=""http://www.w3.org/1999/XSL/Transform"" xmlns:msxsl=""urn:schemas-microsoft-com:xslt"" xmlns:u=""urn:u"">
+            <msxsl:script language=""C#"" implements-prefix=""u"">public string f() { return ""skrypt""; }</msxsl:script><xsl:template match=""/""><xsl:value-of select=""u:f()""/></xsl:template></xsl:stylesheet>");
+        Assert.ThrowsAny<Exception>(() => KsefVisualizer.TransformXmlWithXsl(Invoice, scripted, "KSEF-123"));
     }
 
     [Fact]
