@@ -33,7 +33,7 @@ namespace fenlevex
                 password,
                 X509KeyStorageFlags.Exportable);
 
-            var info = new CertificateInfo
+            return new CertificateInfo
             {
                 Subject = cert.Subject,
                 Issuer = cert.Issuer,
@@ -48,8 +48,6 @@ namespace fenlevex
                 KeyAlgorithm = cert.GetKeyAlgorithm(),
                 ChainInfo = BuildChainInfo(cert)
             };
-
-            return info;
         }
 
         /// <summary>

@@ -37,9 +37,7 @@ namespace fenlevex
             {
                 var col = db.GetCollection<InvoiceRecord>("invoices");
 
-                var list = col.Find(x => x.Type == type).OrderByDescending(x => x.DownloadedAt).ToList();
-
-                return list;
+                return col.Find(x => x.Type == type).OrderByDescending(x => x.DownloadedAt).ToList();
             }
         }
 
